@@ -79,9 +79,8 @@ namespace Dralenia.Accelerator
                         System.IO.IsolatedStorage.IsolatedStorageFile isoStorage = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForDomain();
                         if (isoStorage.GetDirectoryNames(directory).Length == 0)
                             isoStorage.CreateDirectory(directory);
-                        // This stream never truncates, so a shorter write leaves old bytes at the
-                        // end of the file.
-                        stream = new System.IO.IsolatedStorage.IsolatedStorageFileStream(fileName, FileMode.OpenOrCreate, access, isoStorage);
+                        // A write replaces the file's content, as in the File case.
+                        stream = new System.IO.IsolatedStorage.IsolatedStorageFileStream(fileName, (access == FileAccess.Write) ? FileMode.Create : FileMode.OpenOrCreate, access, isoStorage);
                         break;
                 }
             }

@@ -1,0 +1,11 @@
+namespace Dralenia.Accelerator.Viewstate
+{
+    /// <summary>
+    /// Where ViewStateHelper keeps a page's view-state file.
+    /// </summary>
+    public enum ViewStateStorageMethod
+    {
+        File,
+        IsolatedStorage
+    }
+}
