@@ -136,10 +136,10 @@ namespace Dralenia.Accelerator.Tests
             }
         }
 
-        private static string RunPage(SimpleWorkerRequest request)
+        private static string RunPage(HttpContext context)
         {
             IdPage page = new IdPage();
-            page.ProcessRequest(new HttpContext(request));
+            page.ProcessRequest(context);
             return page.ViewStateID;
         }
 
@@ -147,8 +147,8 @@ namespace Dralenia.Accelerator.Tests
         public void GetPostedValueOrNewGuid_NewOnFirstRequestPostedOnPostback()
         {
             Guid unused;
-            Assert.True(Guid.TryParse(RunPage(new SimpleWorkerRequest("Default.aspx", "", new StringWriter())), out unused));
-            Assert.Equal("posted-id", RunPage(new PostRequest("__VIEWSTATE=&__VIEWSTATEID=posted-id")));
+            Assert.True(Guid.TryParse(RunPage(NewContext()), out unused));
+            Assert.Equal("posted-id", RunPage(new HttpContext(new PostRequest("__VIEWSTATE=&__VIEWSTATEID=posted-id"))));
         }
 
         private class Target
