@@ -28,10 +28,10 @@ namespace Dralenia.Accelerator
                             serverLocation = c.Server.MapPath(serverLocation);
                         break;
                     case ViewStateStorageMethod.IsolatedStorage:
-                        // Isolated storage takes only relative names, so a rooted path is cut to
-                        // its parent directory.
+                        // Isolated storage takes only relative names, so a rooted path loses its
+                        // root and the same folders are used inside the store.
                         if (Path.IsPathRooted(serverLocation))
-                            serverLocation = Path.GetDirectoryName(serverLocation);
+                            serverLocation = serverLocation.Substring(Path.GetPathRoot(serverLocation).Length);
                         break;
                 }
             }

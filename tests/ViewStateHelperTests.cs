@@ -66,7 +66,7 @@ namespace Dralenia.Accelerator.Tests
             string rooted = Path.Combine(AppFolder, "rooted");
             Assert.Equal(Path.Combine(AppFolder, "state"), ViewStateHelper.GetViewStateStoragePath(Settings(ViewStateStorageMethod.File, "state"), NewContext()));
             Assert.Equal(rooted, ViewStateHelper.GetViewStateStoragePath(Settings(ViewStateStorageMethod.File, rooted), NewContext()));
-            Assert.Equal(AppFolder, ViewStateHelper.GetViewStateStoragePath(Settings(ViewStateStorageMethod.IsolatedStorage, rooted), NewContext()));
+            Assert.Equal(rooted.TrimStart(Path.DirectorySeparatorChar), ViewStateHelper.GetViewStateStoragePath(Settings(ViewStateStorageMethod.IsolatedStorage, rooted), NewContext()));
             Assert.Null(ViewStateHelper.GetViewStateStoragePath(Settings(ViewStateStorageMethod.File, null), NewContext()));
         }
 
@@ -92,6 +92,7 @@ namespace Dralenia.Accelerator.Tests
         {
             // Mono's isolated storage takes only a one-level name whose parent exists.
             AssertRewriteReadsBack(Settings(ViewStateStorageMethod.IsolatedStorage, "vs" + Guid.NewGuid().ToString("N")));
+            AssertRewriteReadsBack(Settings(ViewStateStorageMethod.IsolatedStorage, Path.DirectorySeparatorChar + "vs" + Guid.NewGuid().ToString("N")));
         }
 
         [Fact]
